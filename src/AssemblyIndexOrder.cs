@@ -1,0 +1,9 @@
+namespace FenteFen
+{
+    enum AssemblyIndexOrder
+    {
+        ZeroLevel,
+        FirstLevel,
+        SecondLevel,
+    }
+}

@@ -1,0 +1,67 @@
+using System.IO;
+
+namespace FenteFen
+{
+    public class CmdSyncGameTimeDesc : CmdDesc
+    {
+        #region + Static and Constants +
+
+        #endregion
+
+        #region + Constructor +
+
+        public CmdSyncGameTimeDesc()
+        {
+        }
+
+        #endregion
+
+        #region + Public properties (set) +
+        #endregion
+
+        #region + Public properties (get) +
+
+        public float HostTime { get; set; }
+        public float ClientTime { get; set; }
+
+        #endregion
+
+        #region + PublicMethods +
+
+        /// <summary>
+        /// Two four-byte floats follow the base fields, in the same order ReadFrom reads them.
+        /// </summary>
+        public override void WriteTo(BinaryWriter writer)
+        {
+            base.WriteTo(writer);
+            writer.Write(this.HostTime);
+            writer.Write(this.ClientTime);
+        }
+
+        public override void ReadFrom(BinaryReader reader)
+        {
+            base.ReadFrom(reader);
+            
+            this.HostTime = reader.ReadSingle();
+            this.ClientTime = reader.ReadSingle();
+        }
+
+        public override string ToString()
+        {
+            return "HostTime: " + this.HostTime + ";\n" +
+                    "ClientTime: " + this.ClientTime;
+        }
+
+        /// <summary>
+        /// AppendLine writes the label and a newline, and the value is appended after that newline.
+        /// </summary>
+        public override System.Text.StringBuilder ToString(System.Text.StringBuilder sb)
+        {
+            sb.AppendLine("Host time = ").Append(this.HostTime);
+            sb.AppendLine("Client time = ").Append(this.ClientTime);
+            return sb;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,171 @@
+namespace FenteFen
+{
+	using System;
+	using SM_Core;
+	using System.IO;
+	using System.Text;
+
+	public struct IpAddres : IBinaryData
+	{
+		public static readonly IpAddres Zero = Parse("0.0.0.0");
+		public static readonly IpAddres Localhost = Parse("127.0.0.1");
+
+		string m_sip;
+		byte[] m_bip;
+
+		#region Statics
+
+		public static bool TryParse(string ipAddres, out IpAddres result)
+		{
+			result = default(IpAddres);
+			result.Init();
+
+			if (ipAddres == null)
+			{
+				return false;
+			}
+
+			string[] ipTokens = ipAddres.Split('.');
+			if (ipTokens.Length != 4)
+			{
+				return false;
+			}
+
+			for (int i = 0; i < 4; i++)
+			{
+				if (!byte.TryParse(ipTokens[i], out result.m_bip[i]))
+				{
+					return false;
+				}
+			}
+
+			result.Format();
+			return true;
+		}
+
+		public static IpAddres Parse(string ipAddres)
+		{
+			IpAddres result;
+			result = default(IpAddres);
+			result.Init();
+
+			string[] ipTokens = ipAddres.Split('.');
+			for (int i = 0; i < 4; i++)
+			{
+				result.m_bip[i] = byte.Parse(ipTokens[i]);
+			}
+
+			result.Format();
+			return result;
+		}
+
+		public static explicit operator string(IpAddres ipAddres)
+		{
+			return ipAddres.ToString();
+		}
+
+		public static explicit operator IpAddres(string ipAddres)
+		{
+			return Parse(ipAddres);
+		}
+
+		#endregion
+
+		void Init()
+		{
+			m_sip = "0.0.0.0";
+			m_bip = new byte[4];
+		}
+
+		public override string ToString()
+		{
+			if (m_bip == null)
+			{
+				Init();
+			}
+			return m_sip;
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (m_sip == null)
+			{
+				Init();
+			}
+			return m_sip.Equals(obj);
+		}
+
+		public override int GetHashCode()
+		{
+			if (m_sip == null)
+			{
+				Init();
+			}
+			return m_sip.GetHashCode();
+		}
+
+		void Format()
+		{
+			m_sip = string.Format("{0}.{1}.{2}.{3}", m_bip[0], m_bip[1], m_bip[2], m_bip[3]);
+		}
+
+		internal byte[] GetBytes()
+		{
+			if (m_bip == null)
+			{
+				Init();
+			}
+			return m_bip;
+		}
+
+		internal void SetBytes(byte[] bytes)
+		{
+			if (bytes == null)
+			{
+				Init();
+				return;
+			}
+
+			if (m_bip == null)
+			{
+				Init();
+			}
+
+			if (bytes.Length != 4)
+			{
+				throw new ArgumentException("Length for ip addres must be quil to 4.");
+			}
+
+			m_bip = bytes;
+			Format();
+		}
+
+		#region IBinaryData implementation
+
+		public void ReadFrom(BinaryReader reader)
+		{
+			byte[] bytes = new byte[4];
+			for (int i = 0; i < 4; i++)
+			{
+				bytes[i] = reader.ReadByte();
+			}
+			SetBytes(bytes);
+		}
+
+		public void WriteTo(BinaryWriter writer)
+		{
+			for (int i = 0; i < 4; i++)
+			{
+				writer.Write(GetBytes()[i]);
+			}
+		}
+
+		public StringBuilder ToString(StringBuilder sb)
+		{
+			sb.Append("ip = ").AppendLine(this.m_sip);
+			return sb;
+		}
+
+		#endregion
+	}
+}
