@@ -52,13 +52,10 @@ namespace FenteFen
                     "ClientTime: " + this.ClientTime;
         }
 
-        /// <summary>
-        /// AppendLine writes the label and a newline, and the value is appended after that newline.
-        /// </summary>
         public override System.Text.StringBuilder ToString(System.Text.StringBuilder sb)
         {
-            sb.AppendLine("Host time = ").Append(this.HostTime);
-            sb.AppendLine("Client time = ").Append(this.ClientTime);
+            sb.Append("Host time = ").AppendLine(this.HostTime.ToString());
+            sb.Append("Client time = ").AppendLine(this.ClientTime.ToString());
             return sb;
         }
 

@@ -165,13 +165,12 @@ namespace FenteFen
         }
 
         /// <summary>
-        /// For the server id with no record, player is null and the dereference below throws
-        /// NullReferenceException.
+        /// -1 for a player with no record.
         /// </summary>
         public float GetPlayerDelayIn(int playerId)
         {
             PlayerDelay player = GetPlayerDelay( playerId );
-            if (player == null && playerId != m_connection.ServerId)
+            if (player == null)
             {
                 return -1;
             }
@@ -181,7 +180,7 @@ namespace FenteFen
         public float GetPlayerDelayOut(int playerId)
         {
             PlayerDelay player = GetPlayerDelay(playerId);
-            if (player == null && playerId != m_connection.ServerId)
+            if (player == null)
             {
                 return -1;
             }

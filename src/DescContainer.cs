@@ -45,13 +45,12 @@ namespace FenteFen
                 var dv = Attribute.GetCustomAttribute(key, typeof(DescVersionOrderAttribute))
                     as DescVersionOrderAttribute;
 
-                // A type that has both attributes is placed twice, once in the ordered list and
-                // once in its version group, which breaks the one-to-one id mapping.
+                // A type that has both attributes is placed once, in the ordered list.
                 if (ai != null)
                 {
                     forSorting.Add(new KeyValuePair<Type, int>(key, ai.AssemblyIndexOrder));
                 }
-                if (dv != null)
+                else if (dv != null)
                 {
                     if (!versionedCmd.ContainsKey(dv.DescVersion))
                         versionedCmd[dv.DescVersion] = new List<Type>();

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 
 namespace FenteFen
 {
@@ -19,6 +20,11 @@ namespace FenteFen
             if (addByte)
             {
                 result[ 0 ] = (byte)(length);
+            }
+
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(result, addByte ? 1 : 0, length);
             }
 
             return result;

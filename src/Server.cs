@@ -74,6 +74,16 @@ namespace FenteFen
 		public int GetClientId(ClientInfo clientInfo)
 		{
 			int res = -1;
+			lock (SyncRoot)
+			{
+				foreach (var pair in m_clients)
+				{
+					if (pair.Value == clientInfo)
+					{
+						res = pair.Key;
+					}
+				}
+			}
 			return res;
 		}
 

@@ -162,10 +162,6 @@ namespace FenteFen
             m_connectionType = ConnectionType.Server;
             State = NetworkState.ServerActive;
 
-            // EventServerInitialized fires before the listening Server is created, so handlers
-            // must not assume m_server is set.
-            ActionExt.SafeInvoke(EventServerInitialized);
-
             try
             {
                 m_server = new Server(m_hostInfo.Port, DelayController);
@@ -176,6 +172,8 @@ namespace FenteFen
             {
                 throw new HostErrorExeption(HostError.NetworkConnectionError, e.Message);
             }
+
+            ActionExt.SafeInvoke(EventServerInitialized);
         }
 
         public override void Connect(string ip, int port, bool multithreaded)
@@ -863,8 +861,8 @@ namespace FenteFen
         {
             if (IsClient())
             {
-                // State is not reset here, only the connection type.
                 m_connectionType = ConnectionType.None;
+                State = NetworkState.None;
 
                 {
                     Action act = () => { ActionExt.SafeInvoke(EventDisconnectedFromServer); };

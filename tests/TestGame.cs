@@ -1,0 +1,164 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using FenteFen;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenteFen.Tests
+{
+    /// <summary>
+    /// The game's part, as the tests play it: an adapter, descs of its own with their container,
+    /// and a handler.
+    /// </summary>
+    public class TestAdapter : NetworkConnection.INetworkAdapter
+    {
+        public float MaxDelay = 1000f;
+        public float TimeToPing = 0f;
+
+        public int GenNewId()
+        {
+            return 0;
+        }
+
+        public float GetMaxDelayForPlayer(int playerId)
+        {
+            return MaxDelay;
+        }
+
+        public float GetTimeToPing()
+        {
+            return TimeToPing;
+        }
+    }
+
+    public class ChatDesc : CmdDesc
+    {
+        public string Text { get; set; }
+
+        public override void WriteTo(BinaryWriter writer)
+        {
+            base.WriteTo(writer);
+            writer.Write(this.Text);
+        }
+
+        public override void ReadFrom(BinaryReader reader)
+        {
+            base.ReadFrom(reader);
+            this.Text = reader.ReadString();
+        }
+    }
+
+    public class ChatHandler : CmdHandler<ChatDesc>
+    {
+        public override void Execute()
+        {
+        }
+    }
+
+    /// <summary> A desc that no handler takes. </summary>
+    public class SilentDesc : CmdDesc
+    {
+    }
+
+    [AssemblyIndexOrder(1)]
+    public class IndexedDesc : CmdDesc
+    {
+    }
+
+    [AssemblyIndexOrder(0), DescVersionOrder(1)]
+    public class WithBothDesc : CmdDesc
+    {
+    }
+
+    [DescVersionOrder(2)]
+    public class NewerDesc : CmdDesc
+    {
+    }
+
+    [DescVersionOrder(1)]
+    public class OlderDesc : CmdDesc
+    {
+    }
+
+    public class TestDescContainer : DescContainer
+    {
+        public const int FirstId = 1000;
+
+        public TestDescContainer() : base(FirstId)
+        {
+        }
+    }
+
+    public static class TestGame
+    {
+        static TestGame()
+        {
+            CmdDesc.LoadDescs(new TestDescContainer());
+            CmdDesc.LoadHandlers(typeof(TestGame).Assembly);
+        }
+
+        /// <summary> Registers the test descs and handlers once. </summary>
+        public static void Load()
+        {
+        }
+
+        public static ChatDesc Chat(string text)
+        {
+            Load();
+            var desc = CmdDesc.Get<ChatDesc>();
+            desc.Text = text;
+            return desc;
+        }
+
+        public static SocketNetworkConnection NewConnection(TestAdapter adapter = null)
+        {
+            Load();
+            var connection = new SocketNetworkConnection(adapter ?? new TestAdapter());
+            connection.Init();
+            return connection;
+        }
+
+        /// <summary>
+        /// A host on a free loopback port and a client connected to it, both sides told.
+        /// </summary>
+        public static SocketNetworkConnection StartHost(out int port, bool multithreaded = true, TestAdapter adapter = null)
+        {
+            var host = NewConnection(adapter);
+            port = NetUtils.GetFreePort();
+            host.StartHost(new HostInfo { Port = port }, multithreaded);
+            return host;
+        }
+
+        public static SocketNetworkConnection Connect(SocketNetworkConnection host, int port, bool multithreaded = true)
+        {
+            var client = NewConnection();
+            int players = host.GetServerInfo().Clients.Count;
+            bool connected = false;
+            client.EventConnectedToServer += () => connected = true;
+            client.Connect("127.0.0.1", port, multithreaded);
+            WaitFor(() => connected && host.GetServerInfo().Clients.Count > players, host, client);
+            return client;
+        }
+
+        /// <summary>
+        /// Ticks the connections, as a game's frames do, until the condition holds or ten
+        /// seconds pass.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition, params NetworkConnection[] connections)
+        {
+            var deadline = Stopwatch.StartNew();
+            while (!condition() && deadline.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                foreach (var connection in connections)
+                {
+                    connection.Tick(0f);
+                }
+                Thread.Sleep(5);
+            }
+            Assert.True(condition(), "Condition not met within ten seconds.");
+        }
+    }
+}
