@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -94,6 +95,8 @@ namespace FenteFen.Tests
 
     public static class TestGame
     {
+        private static readonly List<SocketNetworkConnection> sm_created = new List<SocketNetworkConnection>();
+
         static TestGame()
         {
             CmdDesc.LoadDescs(new TestDescContainer());
@@ -118,7 +121,24 @@ namespace FenteFen.Tests
             Load();
             var connection = new SocketNetworkConnection(adapter ?? new TestAdapter());
             connection.Init();
+            sm_created.Add(connection);
             return connection;
+        }
+
+        public static void DisconnectAll()
+        {
+            foreach (var connection in sm_created)
+            {
+                connection.Disconnect();
+            }
+            sm_created.Clear();
+        }
+
+        /// <summary> The host's ClientInfo for a client connection. </summary>
+        public static ClientInfo HostSideOf(SocketNetworkConnection host, SocketNetworkConnection client)
+        {
+            int port = client.GetClientInfo().Socket.LocalEndPoint.Port();
+            return host.GetServerInfo().Clients.Find(ci => ci.RemotePort() == port);
         }
 
         /// <summary>
