@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using FenteFen;
+using FenteFen.Example;
 using Xunit;
 
 namespace FenteFen.Tests
@@ -44,8 +45,8 @@ namespace FenteFen.Tests
             // the others by name, then the versioned ones by version.
             var expected = new[]
             {
-                typeof(WithBothDesc), typeof(IndexedDesc), typeof(ChatDesc), typeof(SilentDesc),
-                typeof(OlderDesc), typeof(NewerDesc),
+                typeof(WithBothDesc), typeof(IndexedDesc), typeof(SilentDesc), typeof(OlderDesc),
+                typeof(NewerDesc),
             };
             Assert.Equal(expected, new TestDescContainer().GetDescriptions());
             for (int i = 0; i < expected.Length; i++)
@@ -68,7 +69,7 @@ namespace FenteFen.Tests
             Assert.Equal(len, readed);
             Assert.Equal(desc.AssembleType, BitConverter.ToInt32(data, 0));
             Assert.Equal(
-                "Host time = 1.5" + Environment.NewLine + "Client time = 2.5" + Environment.NewLine,
+                "Host time = " + 1.5f + Environment.NewLine + "Client time = " + 2.5f + Environment.NewLine,
                 read.ToString(new StringBuilder()).ToString());
 
             Assert.Null(CmdDesc.Unpack(BitConverter.GetBytes(999999)));

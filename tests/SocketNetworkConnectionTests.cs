@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using FenteFen;
+using FenteFen.Example;
 using Xunit;
 
 namespace FenteFen.Tests

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using FenteFen;
+using FenteFen.Example;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,8 +11,8 @@ using Xunit;
 namespace FenteFen.Tests
 {
     /// <summary>
-    /// The game's part, as the tests play it: an adapter, descs of its own with their container,
-    /// and a handler.
+    /// The game's part, as the tests play it: the example's chat desc and handler, an adapter,
+    /// and descs of the tests' own with their container.
     /// </summary>
     public class TestAdapter : NetworkConnection.INetworkAdapter
     {
@@ -32,30 +32,6 @@ namespace FenteFen.Tests
         public float GetTimeToPing()
         {
             return TimeToPing;
-        }
-    }
-
-    public class ChatDesc : CmdDesc
-    {
-        public string Text { get; set; }
-
-        public override void WriteTo(BinaryWriter writer)
-        {
-            base.WriteTo(writer);
-            writer.Write(this.Text);
-        }
-
-        public override void ReadFrom(BinaryReader reader)
-        {
-            base.ReadFrom(reader);
-            this.Text = reader.ReadString();
-        }
-    }
-
-    public class ChatHandler : CmdHandler<ChatDesc>
-    {
-        public override void Execute()
-        {
         }
     }
 
@@ -99,8 +75,9 @@ namespace FenteFen.Tests
 
         static TestGame()
         {
+            CmdDesc.LoadDescs(new ChatDescContainer());
+            CmdDesc.LoadHandlers(typeof(ChatHandler).Assembly);
             CmdDesc.LoadDescs(new TestDescContainer());
-            CmdDesc.LoadHandlers(typeof(TestGame).Assembly);
         }
 
         /// <summary> Registers the test descs and handlers once. </summary>

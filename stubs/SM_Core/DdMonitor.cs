@@ -30,7 +30,7 @@ namespace SM_Core
         }
 
         /// <summary>
-        /// The flag is a diagnostics switch of the real library; this stand-in does not use it.
+        /// This stand-in does not use the flag.
         /// </summary>
         public static IDisposable Lock(object target, bool trace)
         {
