@@ -170,6 +170,8 @@ namespace FenteFen
             }
             catch (SocketException e)
             {
+                m_connectionType = ConnectionType.None;
+                State = NetworkState.None;
                 throw new HostErrorExeption(HostError.NetworkConnectionError, e.Message);
             }
 
@@ -192,7 +194,7 @@ namespace FenteFen
 
             // Only the first IPv4 address is tried; other IPv4 addresses are ignored even if that
             // one fails.
-            IPAddress[] addresses = Dns.GetHostEntry(ip).AddressList;
+            IPAddress[] addresses = Dns.GetHostAddresses(ip);
 
             bool find = false;
 
@@ -612,7 +614,6 @@ namespace FenteFen
                 {
                     m_client.OnClose += OnClientClose;
                     m_client.OnReadBytes += OnClientReadData;
-                    m_client.BeginReceive();
 
                     // LocalId comes from the ClientInfo, while ServerId stays fixed at 1.
                     LocalId = m_client.ID;
@@ -640,6 +641,9 @@ namespace FenteFen
                     }
                     
                 }
+
+                // Receiving starts only now, so commands come from ServerId and after that event.
+                m_client.BeginReceive();
 
                 // Ping starts only after the client is registered and marked active.
                 OnNeedPlayerPing(ServerId);

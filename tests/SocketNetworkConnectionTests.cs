@@ -37,9 +37,11 @@ namespace FenteFen.Tests
             second.EventServerInitialized += () => initialized = true;
             Assert.Throws<HostErrorExeption>(() => second.StartHost(new HostInfo { Port = port }, true));
             Assert.False(initialized);
+            Assert.Equal(NetworkState.None, second.State);
 
-            var client = TestGame.Connect(host, port);
-            Assert.Throws<HostErrorExeption>(() => client.StartHost(new HostInfo { Port = NetUtils.GetFreePort() }, true));
+            // The failed host connects as a client, and a client can't start a host.
+            TestGame.Connect(host, port, true, second);
+            Assert.Throws<HostErrorExeption>(() => second.StartHost(new HostInfo { Port = NetUtils.GetFreePort() }, true));
         }
 
         [Fact]
@@ -60,6 +62,9 @@ namespace FenteFen.Tests
             Assert.Equal(1, client.ServerId);
             Assert.Equal(client.GetClientInfo().ID, client.LocalId);
             Assert.Same(joined, TestGame.HostSideOf(host, client));
+
+            // An IP with no reverse DNS entry is taken as it is.
+            Assert.True(TestGame.Connect(host, port, false, null, "127.0.0.2").IsClient());
 
             var lonely = TestGame.NewConnection();
             bool failed = false;
@@ -120,6 +125,28 @@ namespace FenteFen.Tests
             ChatDesc local = Assert.Single(hostChats);
             Assert.Equal("to first and host", local.Text);
             Assert.Equal(host.LocalId, local.From);
+        }
+
+        [Fact]
+        public void WelcomeSentOnJoinComesFromTheServerAfterConnected()
+        {
+            int port;
+            var host = TestGame.StartHost(out port);
+            host.EventPlayerConnected += ci => host.Send(TestGame.Chat("welcome"), ci.ID);
+            var welcomes = new ConcurrentQueue<string>();
+
+            // The fault showed in most joins, not all.
+            for (int i = 0; i < 5; ++i)
+            {
+                var client = TestGame.NewConnection();
+                bool connected = false;
+                client.EventConnectedToServer += () => connected = true;
+                client.EventCmdReceived += cmd => welcomes.Enqueue(((ChatDesc)cmd).Text + " from " + cmd.From + (connected ? "" : " before connected"));
+                TestGame.Connect(host, port, true, client);
+            }
+
+            TestGame.WaitFor(() => welcomes.Count == 5);
+            Assert.All(welcomes, welcome => Assert.Equal("welcome from 1", welcome));
         }
 
         [Fact]

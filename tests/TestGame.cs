@@ -129,13 +129,14 @@ namespace FenteFen.Tests
             return host;
         }
 
-        public static SocketNetworkConnection Connect(SocketNetworkConnection host, int port, bool multithreaded = true)
+        public static SocketNetworkConnection Connect(SocketNetworkConnection host, int port, bool multithreaded = true,
+            SocketNetworkConnection client = null, string ip = "127.0.0.1")
         {
-            var client = NewConnection();
+            client = client ?? NewConnection();
             int players = host.GetServerInfo().Clients.Count;
             bool connected = false;
             client.EventConnectedToServer += () => connected = true;
-            client.Connect("127.0.0.1", port, multithreaded);
+            client.Connect(ip, port, multithreaded);
             WaitFor(() => connected && host.GetServerInfo().Clients.Count > players, host, client);
             return client;
         }
