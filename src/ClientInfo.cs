@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 namespace FenteFen
 {
 	using System;
+	using System.Collections.Generic;
 	using System.Net.Sockets;
 	using System.Threading;
 	using System.Diagnostics;
@@ -38,6 +39,8 @@ namespace FenteFen
 		readonly object m_sendLock = new object();
 		SimpleEncryptor m_encryptor;
 		SimpleDecryptor m_decryptor;
+		/// <summary> Frames asked for before the encoders exist, in order. </summary>
+		readonly List<byte[]> m_held = new List<byte[]>();
 
 		public ClientInfo(Socket socket, bool startNow)
 		{
@@ -67,8 +70,16 @@ namespace FenteFen
 
 		internal void MakeEncoders()
 		{
-			m_encryptor = new SimpleEncryptor(m_encKey);
-			m_decryptor = new SimpleDecryptor(m_encKey);
+			lock (m_sendLock)
+			{
+				m_encryptor = new SimpleEncryptor(m_encKey);
+				m_decryptor = new SimpleDecryptor(m_encKey);
+				foreach (byte[] frame in m_held)
+				{
+					SendFrame(frame);
+				}
+				m_held.Clear();
+			}
 		}
 
 		public void BeginReceive()
@@ -143,6 +154,11 @@ namespace FenteFen
 				if (m_encryptor != null)
 				{
 					m_encryptor.DoBytes(frame, 0, frame.Length);
+				}
+				else if (EncryptionType != EncryptionType.None)
+				{
+					m_held.Add(frame);
+					return;
 				}
 				SendRaw(frame);
 			}

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using FenteFen;
 using Xunit;
@@ -98,14 +99,38 @@ namespace FenteFen.Tests
             m_server.DefaultEncryptionType = encryption;
             m_server.OnClientReady = (server, ci) => { ci.Send(toClient); return true; };
 
+            // A game's state broadcast every millisecond while the client joins.
+            bool joined = false;
+            var broadcasting = Task.Run(() =>
+            {
+                for (int i = 0; !joined && i < 10000; ++i)
+                {
+                    m_server.Broadcast(BitConverter.GetBytes(i));
+                    Thread.Sleep(1);
+                }
+            });
+
             var wire = new MemoryStream();
             var clientRead = new List<byte[]>();
             var client = Connect(StartRelay(wire), clientRead, encryption);
-            TestGame.WaitFor(() => { lock (clientRead) return clientRead.Count == 1; });
+            bool closed = false;
+            client.OnClose += ci => closed = true;
             client.Send(toServer);
+            TestGame.WaitFor(() => { lock (clientRead) return clientRead.Count > 20; });
+            joined = true;
+            broadcasting.Wait();
             TestGame.WaitFor(() => { lock (m_serverRead) return m_serverRead.Count == 1; });
 
-            Assert.Equal(toClient, clientRead[0]);
+            byte[][] states;
+            lock (clientRead)
+            {
+                Assert.Single(clientRead, packet => packet.SequenceEqual(toClient));
+                states = clientRead.Where(packet => !packet.SequenceEqual(toClient)).ToArray();
+            }
+            Assert.All(states, state => Assert.Equal(sizeof(int), state.Length));
+            int first = BitConverter.ToInt32(states[0], 0);
+            Assert.Equal(Enumerable.Range(first, states.Length), states.Select(state => BitConverter.ToInt32(state, 0)));
+            Assert.False(closed);
             Assert.Equal(toServer, m_serverRead[0]);
             string seen;
             lock (wire) seen = Encoding.ASCII.GetString(wire.ToArray());
