@@ -118,7 +118,7 @@ namespace FenteFen.Tests
             client.Send(toServer);
             TestGame.WaitFor(() => { lock (clientRead) return clientRead.Count > 20; });
             joined = true;
-            broadcasting.Wait();
+            TestGame.WaitFor(() => broadcasting.IsCompleted);
             TestGame.WaitFor(() => { lock (m_serverRead) return m_serverRead.Count == 1; });
 
             byte[][] states;
