@@ -118,9 +118,7 @@ namespace FenteFen.Tests
             return host.GetServerInfo().Clients.Find(ci => ci.RemotePort() == port);
         }
 
-        /// <summary>
-        /// A host on a free loopback port and a client connected to it, both sides told.
-        /// </summary>
+        /// <summary> A host on a free loopback port. </summary>
         public static SocketNetworkConnection StartHost(out int port, bool multithreaded = true, TestAdapter adapter = null)
         {
             var host = NewConnection(adapter);
@@ -129,6 +127,7 @@ namespace FenteFen.Tests
             return host;
         }
 
+        /// <summary> A client (a new one, or the one given) connected to the host, both sides told. </summary>
         public static SocketNetworkConnection Connect(SocketNetworkConnection host, int port, bool multithreaded = true,
             SocketNetworkConnection client = null, string ip = "127.0.0.1")
         {
