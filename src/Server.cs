@@ -136,16 +136,23 @@ namespace FenteFen
 		void AcceptCallback(IAsyncResult ar)
 		{
 			string address = "";
+			ClientInfo ci = null;
 			try
 			{
 				Socket listener = (Socket)ar.AsyncState;
-				Socket handler = listener.EndAccept(ar);
-
-				// listen for more
-				listener.BeginAccept(AcceptCallback, listener);
+				Socket handler;
+				try
+				{
+					handler = listener.EndAccept(ar);
+				}
+				finally
+				{
+					// listen for more, even when this accept failed
+					listener.BeginAccept(AcceptCallback, listener);
+				}
 
 				address = handler.RemoteEndPoint.ToString();
-				ClientInfo ci = new ClientInfo(handler, false);
+				ci = new ClientInfo(handler, false);
 				ci.m_server = this;
 
 				if (OnClientConnect != null && !OnClientConnect(this, ci))
@@ -188,14 +195,26 @@ namespace FenteFen
 			catch (ObjectDisposedException exc)
 			{
 				LogWarning("AcceptCallback for " + address + " exception " + exc);
+				if (ci != null)
+				{
+					ci.Close("AcceptCallback failed", null);
+				}
 			}
 			catch (SocketException exc)
 			{
 				LogWarning("AcceptCallback for " + address + " exception " + exc);
+				if (ci != null)
+				{
+					ci.Close("AcceptCallback failed", null);
+				}
 			}
 			catch (Exception exc)
 			{
 				LogError("AcceptCallback for " + address + " exception " + exc);
+				if (ci != null)
+				{
+					ci.Close("AcceptCallback failed", null);
+				}
 			}
 			ar = null;
 		}

@@ -213,11 +213,11 @@ namespace FenteFen
                     result.AsyncWaitHandle.WaitOne(5 * 1000);
                     if (!result.IsCompleted)
                     {
-                        // EndConnect on an unfinished attempt may throw; it is swallowed and the
-                        // failure is reported through the event.
+                        // Closing the socket cancels the unfinished attempt, so it can't connect
+                        // after the failure is reported through the event.
                         try
                         {
-                            socket.EndConnect(result);
+                            socket.Close();
                         }
                         catch (Exception)
                         { }
@@ -353,9 +353,7 @@ namespace FenteFen
                 }
             }
 
-            // The command goes back to the pool after the queued event captured it, so queued
-            // EventCmdSended handlers may see a reused object.
-            cmd.ReturnToPool();
+            ReturnToPoolAfterEvents(cmd);
         }
 
         public override void Send(CmdDesc cmd, int clientId)
@@ -404,7 +402,7 @@ namespace FenteFen
                 Logger.LogError($"ClientInfo for '{clientId}' not found");
             }
 
-            cmd.ReturnToPool();
+            ReturnToPoolAfterEvents(cmd);
         }
 
         public override void Send(CmdDesc cmd, ClientInfo clientInfo)
@@ -445,7 +443,7 @@ namespace FenteFen
                 }
             }
 
-            cmd.ReturnToPool();
+            ReturnToPoolAfterEvents(cmd);
         }
 
         /// <summary>
@@ -514,7 +512,7 @@ namespace FenteFen
                 NetworkTraffic.PacketSended(cmd.GetType(), sended);
             }
 
-            cmd.ReturnToPool();
+            ReturnToPoolAfterEvents(cmd);
         }
         
         public override void SendAllClients(CmdDesc cmd)
@@ -556,7 +554,7 @@ namespace FenteFen
                 NetworkTraffic.PacketSended(cmd.GetType(), sended);
             }
 
-            cmd.ReturnToPool();
+            ReturnToPoolAfterEvents(cmd);
         }
 
         public override bool IsClient()
@@ -651,6 +649,7 @@ namespace FenteFen
             else
             {
                 Logger.LogError("Connection with remote node is failed. ");
+                s.Close();
 
                 {
                     Action act = () => { ActionExt.SafeInvoke(EventFailedToConnect); };
@@ -673,6 +672,25 @@ namespace FenteFen
             }
 
             ar = null;
+        }
+
+        /// <summary>
+        /// A sent command goes back to the pool at once, or in single-threaded mode after the
+        /// EventCmdSended handlers queued before it have seen it.
+        /// </summary>
+        private void ReturnToPoolAfterEvents(CmdDesc cmd)
+        {
+            if (m_multithreaded)
+            {
+                cmd.ReturnToPool();
+            }
+            else
+            {
+                lock (m_actionsQueue)
+                {
+                    m_actionsQueue.Enqueue(cmd.ReturnToPool);
+                }
+            }
         }
 
         /// <summary>

@@ -31,6 +31,7 @@ namespace FenteFen.Tests
 
             Assert.Equal(host.ToString(new StringBuilder()).ToString(), read.ToString(new StringBuilder()).ToString());
             Assert.True(new IpAddresComparer().Equals(host.IpAddres, read.IpAddres));
+            Assert.True(host.IpAddres.Equals(read.IpAddres));
             Assert.Equal(stream.Length, stream.Position);
         }
 

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using FenteFen;
 using FenteFen.Example;
 using Xunit;
@@ -63,6 +66,14 @@ namespace FenteFen.Tests
             Assert.Equal(client.GetClientInfo().ID, client.LocalId);
             Assert.Same(joined, TestGame.HostSideOf(host, client));
 
+            // Each queued sent event sees its command as it was sent, not as the pool reused it.
+            var sentTexts = new List<string>();
+            client.EventCmdSended += (cmd, to) => { if (cmd is ChatDesc) sentTexts.Add(((ChatDesc)cmd).Text); };
+            client.Send(TestGame.Chat("a"));
+            client.Send(TestGame.Chat("b"));
+            client.Tick(0f);
+            Assert.Equal(new[] { "a", "b" }, sentTexts);
+
             // An IP with no reverse DNS entry is taken as it is.
             Assert.True(TestGame.Connect(host, port, false, null, "127.0.0.2").IsClient());
 
@@ -72,6 +83,22 @@ namespace FenteFen.Tests
             lonely.Connect("127.0.0.1", NetUtils.GetFreePort(), false);
             TestGame.WaitFor(() => failed, lonely);
             Assert.False(lonely.IsValid());
+
+            // A listener that accepts nobody: once its queue is full, a connect waits for an answer.
+            var busy = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            busy.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            busy.Listen(0);
+            for (int i = 0; i < 3; ++i)
+            {
+                new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp).ConnectAsync(busy.LocalEndPoint);
+            }
+            var waiting = TestGame.NewConnection();
+            bool gaveUp = false;
+            waiting.EventFailedToConnect += () => gaveUp = true;
+            var connecting = Task.Run(() => waiting.Connect("127.0.0.1", busy.LocalEndPoint.Port(), false));
+            TestGame.WaitFor(() => connecting.IsCompleted && gaveUp);
+            TestGame.WaitFor(() => waiting.State == NetworkState.None, waiting);
+            busy.Close();
         }
 
         [Fact]
@@ -167,6 +194,7 @@ namespace FenteFen.Tests
             TestGame.WaitFor(() => host.NetworkTraffic.GetTraffic(typeof(CmdPingAnswerDesc)).m_receivedCount == 1);
             adapter.TimeToPing = 0f;
             Assert.Equal(-1f, host.DelayController.GetPlayerDelayIn(host.ServerId));
+            Assert.Equal(-1f, host.DelayController.GetPlayerDelayOut(host.ServerId));
 
             bool kicked = false;
             host.EventPlayerDisconnected += id => kicked = id == playerId;
