@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Linq;
 using System;
 using System.Diagnostics;
+using System.Threading;
 using SM_Core;
 
 namespace FenteFen
@@ -261,20 +262,20 @@ namespace FenteFen
 
             public CmdDesc GetObject()
             {
-                // Only the queue is locked. The creation counters below are updated outside the
-                // lock.
+                // Only the queue is locked, so the counters updated outside it and the static
+                // totals shared by all pools are counted atomically.
                 using (DdMonitor.Lock(m_container, false))
                 {
                     if (m_container.Count > 0)
                     {
                         m_used++;
-                        m_totalUsed++;
+                        Interlocked.Increment(ref m_totalUsed);
                         return m_container.Dequeue();
                     }
                 }
 
-                ++m_created;
-                m_totalCreated++;
+                Interlocked.Increment(ref m_created);
+                Interlocked.Increment(ref m_totalCreated);
 
                 // From the tenth creation on, every new instance logs a warning, because descs are
                 // probably not being returned to the pool.
@@ -295,7 +296,7 @@ namespace FenteFen
                     if (!m_container.Contains(obj))
                     {
                         m_returned++;
-                        m_totalReturned++;
+                        Interlocked.Increment(ref m_totalReturned);
                         m_container.Enqueue(obj);
                         return true;
                     }

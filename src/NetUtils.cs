@@ -71,10 +71,12 @@ namespace FenteFen
 			{
 				try
 				{
-					Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-					sock.Bind(new IPEndPoint(localAddr, i));
-					sock.Close();
-					return i;
+					using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+					{
+						sock.Bind(new IPEndPoint(localAddr, i));
+						sock.Close();
+						return i;
+					}
 				}
 				catch
 				{

@@ -64,10 +64,10 @@ namespace FenteFen
 				ct.m_sendedCount++;
 				ct.m_sendedBytes += byteCount;
 				ct.m_updateTime = DateTime.Now;
-			}
 
-			m_packetsSended++;
-			m_bytesSended += byteCount;
+				m_packetsSended++;
+				m_bytesSended += byteCount;
+			}
 		}
 
 		public void PacketReceived(Type cmdType, int byteCount)
@@ -92,10 +92,10 @@ namespace FenteFen
 				ct.m_receivedCount++;
 				ct.m_receivedBytes += byteCount;
 				ct.m_updateTime = DateTime.Now;
-			}
 
-			m_packetsRecieved++;
-			m_bytesRecieved += byteCount;
+				m_packetsRecieved++;
+				m_bytesRecieved += byteCount;
+			}
 		}
 
 		public string GetSendedInfo()
