@@ -10,7 +10,7 @@ namespace FenteFen
 	{
 		public static string IpAddress(this EndPoint endPoint)
 		{
-			return ((IPEndPoint)((object)endPoint)).Address.ToString();
+			return ((IPEndPoint)endPoint).Address.ToString();
 		}
 
 		public static int Port(this EndPoint endPoint)

@@ -118,7 +118,7 @@ namespace FenteFen
 		/// <summary> Рассылка всем игрокам. (без параметров) </summary>
 		public void BroadcastMessage(uint code, byte[] bytes)
 		{
-			BroadcastMessage(code, bytes, (byte)0);
+			BroadcastMessage(code, bytes, ParameterType.Unparameterised);
 		}
 
 		/// <summary> Рассылка всем игрокам. </summary>
