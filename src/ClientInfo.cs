@@ -210,7 +210,6 @@ namespace FenteFen
 			{
 				BeginReceive();
 			}
-			ar = null;
 		}
 
 		/// <summary> Hands on each whole frame in m_pending, and keeps the rest for the next read. </summary>

@@ -45,8 +45,7 @@ namespace FenteFen
 
 		public static IpAddres Parse(string ipAddres)
 		{
-			IpAddres result;
-			result = default(IpAddres);
+			IpAddres result = default(IpAddres);
 			result.Init();
 
 			string[] ipTokens = ipAddres.Split('.');

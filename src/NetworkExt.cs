@@ -57,7 +57,6 @@ namespace FenteFen
 			{
 				Debug.LogWarning("Failed EndSend: " + exc);
 			}
-			ar = null;
 		}
 
 		public static int ReceiveSync(this Socket socket, byte[] buffer)

@@ -216,7 +216,6 @@ namespace FenteFen
 					ci.Close("AcceptCallback failed", null);
 				}
 			}
-			ar = null;
 		}
 
 		protected virtual byte[] GetSymmetricKey()

@@ -223,7 +223,6 @@ namespace FenteFen
                         { }
                         ActionExt.SafeInvoke(EventFailedToConnect);
                     }
-                    result = null;
                     break;
                 }
             }
@@ -670,8 +669,6 @@ namespace FenteFen
                 State = NetworkState.None;
                 m_connectionType = ConnectionType.None;
             }
-
-            ar = null;
         }
 
         /// <summary>
@@ -703,14 +700,11 @@ namespace FenteFen
                 return false;
             }
 
-            bool result = false;
-
             DelayController.AddPlayerId(client.ID);
             client.OnClose += OnClientClose;
             client.OnReadBytes += OnClientReadData;
-            result = true;
 
-            return result;
+            return true;
         }
 
         private bool OnClientReady(Server server, ClientInfo client)
