@@ -25,7 +25,7 @@ namespace FenteFen
 
         public int AssembleType
         {
-            get { return sm_commandController.GetType(GetType()); }
+            get { return sm_commandController.GetId(GetType()); }
         }
 
         public int From { get; set; }

@@ -108,7 +108,7 @@ namespace FenteFen
         /// -1 marks an unregistered type, since every real id comes from a container's StartId
         /// counting upward.
         /// </summary>
-        public int GetType(Type cmdDesc)
+        public int GetId(Type cmdDesc)
         {
             if (!m_typeToInt.ContainsKey(cmdDesc))
                 return -1;
@@ -168,7 +168,7 @@ namespace FenteFen
             if (descs.Count == 0)
                 return;
 
-            descs.Aggregate("Loaded from '" + from.GetType().Name + "' Descs:" + Environment.NewLine, (current, t) => current + ("\t" + t + "   AssemblyType=" + GetType(t) + "\n"));
+            descs.Aggregate("Loaded from '" + from.GetType().Name + "' Descs:" + Environment.NewLine, (current, t) => current + ("\t" + t + "   AssemblyType=" + GetId(t) + "\n"));
         }
 
         [DebuggerStepThrough]
