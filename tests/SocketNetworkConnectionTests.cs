@@ -162,7 +162,7 @@ namespace FenteFen.Tests
             host.EventPlayerConnected += ci => host.Send(TestGame.Chat("welcome"), ci.ID);
             var welcomes = new ConcurrentQueue<string>();
 
-            // The fault showed in most joins, not all.
+            // Several joins, as a welcome can race the connected event in some joins only.
             for (int i = 0; i < 5; ++i)
             {
                 var client = TestGame.NewConnection();
